@@ -1,0 +1,202 @@
+using System;
+using System.Globalization;
+using Atol.Drivers10.Fptr;
+using Correction.Db;
+using Correction.Helpers;
+using Correction.Logger;
+
+#nullable disable
+namespace Correction.Atol
+{
+	/// <summary>
+	/// Single shared instance; the constructor is private, so all callers use the same driver and
+	/// connection flag.
+	/// </summary>
+	public class AtolCashRegister : IDisposable
+	{
+		public static AtolCashRegister Instance = new AtolCashRegister();
+		private bool connected = false;
+		private IFptr driver = null;
+
+		private AtolCashRegister()
+		{
+		}
+
+		/// <summary>
+		/// Closes the driver only if a connection was opened, then drops it so a later connect
+		/// builds a fresh one.
+		/// </summary>
+		public void Dispose()
+		{
+			if (driver == null)
+				return;
+
+			if (connected)
+			{
+				driver.close();
+				connected = false;
+			}
+
+			driver = null;
+		}
+
+		/// <summary>
+		/// Returns false instead of throwing; the connected flag is set only after the driver opens
+		/// without error.
+		/// </summary>
+		public bool EnsureConnected()
+		{
+			if (connected)
+				return true;
+			try
+			{
+				ConnectInternal();
+				connected = true;
+			}
+			catch (Exception ex)
+			{
+				Log.Error($"Не удалось подключится к ККТ: {ex.Message}");
+				return false;
+			}
+			Log.Success("ККТ успешно подключена");
+
+			return true;
+		}
+
+		private void ConnectInternal()
+		{
+			if (connected)
+				return;
+
+			driver = new Fptr();
+
+			var version = driver.version();
+
+			Log.Info($"Загружен драйвер Атол ДТО {version}");
+
+			driver.setSingleSetting("Model", 500.ToString());
+
+			var connStr = Config.Instance.KktConnectionString;
+
+			// Set COM
+			if (connStr.StartsWith("COM"))
+			{
+				Log.Info("Способ подключения: COM");
+
+				var connStrParts = connStr.Split(',');
+
+				var comPort = int.Parse(connStrParts[0].Substring("COM".Length));
+				var comBaudRate = int.Parse(connStrParts[1]);
+
+				driver.setSingleSetting("Port", 0.ToString(CultureInfo.InvariantCulture));
+				driver.setSingleSetting("ComFile", $"COM{comPort}");
+				driver.setSingleSetting("BaudRate", comBaudRate.ToString(CultureInfo.InvariantCulture));
+			}
+			// Set USB
+			else if (connStr == "USB")
+			{
+				Log.Info("Способ подключения: USB");
+				driver.setSingleSetting("Port", 1.ToString(CultureInfo.InvariantCulture));
+			}
+			// Set Bluetooth
+			else if (connStr.StartsWith("bluetooth://"))
+			{
+				Log.Info("Способ подключения: Bluetooth");
+
+				var macAddress = connStr.Split('/')[2];
+
+				driver.setSingleSetting("Port", 3.ToString(CultureInfo.InvariantCulture));
+				driver.setSingleSetting("MACAddress", macAddress);
+			}
+			// Set TCP
+			else if (connStr.Contains(":"))
+			{
+				Log.Info("Способ подключения: TCP");
+
+				var connStrParts = connStr.Split(':');
+
+				var ipAddress = connStrParts[0];
+				var ipPort = int.Parse(connStrParts[1]);
+
+				driver.setSingleSetting("Port", 2.ToString(CultureInfo.InvariantCulture));
+				driver.setSingleSetting("IPAddress", ipAddress);
+				driver.setSingleSetting("IPPort", ipPort.ToString(CultureInfo.InvariantCulture));
+			}
+			else
+			{
+				throw new Exception($"Неизвестный способ подключения: {connStr}");
+			}
+
+			// Settings take effect only after this call, so it must precede open().
+			driver.applySingleSettings();
+
+			ExecuteWithHandling(() => driver.open());
+		}
+
+		/// <summary>
+		/// A non-zero return is treated as failure; cancelling the receipt first keeps the register
+		/// from being left mid-receipt before the error surfaces.
+		/// </summary>
+		private bool ExecuteWithHandling(Func<int> action, bool throwOnError = true, bool resetFiscalPrinter = false)
+		{
+			var ret = action();
+
+			if (ret == 0)
+				return true;
+
+			var errorCode = driver.errorCode();
+			var errorMessage = driver.errorDescription();
+
+			if (resetFiscalPrinter)
+				driver.cancelReceipt();
+
+			if (throwOnError)
+				throw new Exception(errorMessage);
+
+			return false;
+		}
+
+		public (int shiftState, int documentStatus, string documentStatusDescription) GetCashRegisterStatus()
+		{
+			driver.setParam(65587, 14u);
+			ExecuteWithHandling(() => driver.queryData());
+			var shiftStatus = (int)driver.getParamInt(65592);
+
+			driver.setParam(65622, 5u);
+			ExecuteWithHandling(() => driver.fnQueryData());
+			var documentStatus = (int)driver.getParamInt(65598);
+			var documentStatusDescription = driver.getParamString(65626);
+
+			return (shiftStatus, documentStatus, documentStatusDescription);
+		}
+
+		private void AddPayment(int paymentId, double sum)
+		{
+			driver.setParam(65564, (double)paymentId);
+			driver.setParam(65565, sum);
+
+			ExecuteWithHandling(() => driver.payment(), resetFiscalPrinter: true);
+		}
+
+		private void SetCashier(string cashierName, string cashierTaxpayerId)
+		{
+			driver.setParam(1021, cashierName);
+			driver.setParam(1203, cashierTaxpayerId);
+
+			ExecuteWithHandling(() => driver.operatorLogin(), resetFiscalPrinter: true);
+		}
+
+		/// <summary>
+		/// Accounting type 1 gives 7, 2 gives 8; any other value throws.
+		/// </summary>
+		private int AccountingTypeToCorrectionType(int accountingType)
+		{
+			return accountingType switch
+			{
+				1 => 7,
+				2 => 8,
+				_ => throw new InvalidOperationException($"Unknown accountingType value: {accountingType}")
+			};
+		}
+	}
+}
