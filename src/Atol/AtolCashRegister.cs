@@ -4,6 +4,7 @@ using Atol.Drivers10.Fptr;
 using Correction.Db;
 using Correction.Helpers;
 using Correction.Logger;
+using Correction.Ofd;
 
 #nullable disable
 namespace Correction.Atol
@@ -53,7 +54,7 @@ namespace Correction.Atol
 				ConnectInternal();
 				connected = true;
 			}
-			catch (Exception ex)
+			catch (System.Exception ex)
 			{
 				Log.Error($"Не удалось подключится к ККТ: {ex.Message}");
 				return false;
@@ -124,7 +125,7 @@ namespace Correction.Atol
 			}
 			else
 			{
-				throw new Exception($"Неизвестный способ подключения: {connStr}");
+				throw new System.Exception($"Неизвестный способ подключения: {connStr}");
 			}
 
 			// Settings take effect only after this call, so it must precede open().
@@ -151,12 +152,12 @@ namespace Correction.Atol
 				driver.cancelReceipt();
 
 			if (throwOnError)
-				throw new Exception(errorMessage);
+				throw new System.Exception(errorMessage);
 
 			return false;
 		}
 
-		public (int shiftState, int documentStatus, string documentStatusDescription) GetCashRegisterStatus()
+		public (int ShiftStatus, int ShiftNumber, string Fpd) GetCashRegisterStatus()
 		{
 			driver.setParam(65587, 14u);
 			ExecuteWithHandling(() => driver.queryData());
@@ -168,6 +169,74 @@ namespace Correction.Atol
 			var documentStatusDescription = driver.getParamString(65626);
 
 			return (shiftStatus, documentStatus, documentStatusDescription);
+		}
+
+		/// <summary>
+		/// Открывает чек коррекции: кассир, тип чека, реквизиты коррекции (1173, 1174), система
+		/// налогообложения, место расчетов и ФПД исходного чека (1192)
+		/// </summary>
+		public void ChequeOpen(ProcessedDocumentInfo document, InvariantDocument invariantDocument)
+		{
+			SetCashier(document.CorrectionCashierName, document.CorrectionCashierTaxpayerId);
+
+			// 1174 - основание для коррекции: 1178 дата корректируемого расчета, 1179 номер предписания
+			driver.setParam(1178, document.CorrectionDocumentDate);
+			if (!string.IsNullOrEmpty(document.CorrectionDocumentNumber))
+				driver.setParam(1179, document.CorrectionDocumentNumber);
+			ExecuteWithHandling(() => driver.utilFormTlv());
+			var correctionBasis = driver.getParamByteArray(65624);
+
+			driver.setParam(65545, (uint)AccountingTypeToCorrectionType(document.AccountingType));
+			if (Config.Instance.KktIsElectronicMode)
+			{
+				driver.setParam(65572, true);
+				driver.setParam(1008, Config.Instance.KktElectronicAddr);
+			}
+			driver.setParam(1173, (uint)document.CorrectionReason);
+			driver.setParam(1174, correctionBasis);
+			if (invariantDocument.TaxationSystem > 0)
+				driver.setParam(1055, (uint)invariantDocument.TaxationSystem);
+			driver.setParam(1187, invariantDocument.SettlementAddress);
+			driver.setParam(1192, document.Fpd);
+
+			ExecuteWithHandling(() => driver.openReceipt(), resetFiscalPrinter: true);
+		}
+
+		/// <summary>
+		/// Регистрирует позицию; суммы в документе в копейках, в ККТ - в рублях
+		/// </summary>
+		public void ChequeAppendSalesPosition(InvariantSale sale)
+		{
+			driver.setParam(65631, sale.ItemName);
+			driver.setParam(65632, sale.Price / 100.0);
+			driver.setParam(65633, (double)sale.Amount);
+			driver.setParam(65634, sale.Cost / 100.0);
+			driver.setParam(65569, (uint)TaxIdToTaxType(sale.TaxId));
+			driver.setParam(1212, (uint)sale.ItemCategory);
+			driver.setParam(1214, (uint)sale.TransferType);
+			driver.setParam(2108, (uint)sale.Unit);
+
+			ExecuteWithHandling(() => driver.registration(), resetFiscalPrinter: true);
+		}
+
+		/// <summary>
+		/// Вносит оплаты (наличные, безналичные, предоплата, кредит, встречное представление) и
+		/// закрывает чек
+		/// </summary>
+		public void ChequeClose(InvariantDocument invariantDocument)
+		{
+			var payments = new[]
+			{
+				invariantDocument.CashSum, invariantDocument.NonCashSum, invariantDocument.PrepaymentSum,
+				invariantDocument.CreditSum, invariantDocument.ConsiderationSum
+			};
+			for (var paymentId = 0; paymentId < payments.Length; paymentId++)
+			{
+				if (payments[paymentId] > 0)
+					AddPayment(paymentId, payments[paymentId] / 100.0);
+			}
+
+			ExecuteWithHandling(() => driver.closeReceipt(), resetFiscalPrinter: true);
 		}
 
 		private void AddPayment(int paymentId, double sum)
@@ -196,6 +265,23 @@ namespace Correction.Atol
 				1 => 7,
 				2 => 8,
 				_ => throw new InvalidOperationException($"Unknown accountingType value: {accountingType}")
+			};
+		}
+
+		/// <summary>
+		/// Ставка НДС (1199) 1..6 в тип налога ККТ: 20%, 10%, 20/120, 10/110, 0%, без НДС
+		/// </summary>
+		private int TaxIdToTaxType(int taxId)
+		{
+			return taxId switch
+			{
+				1 => 7,
+				2 => 2,
+				3 => 8,
+				4 => 4,
+				5 => 5,
+				6 => 6,
+				_ => throw new InvalidOperationException($"Unknown taxId value: {taxId}")
 			};
 		}
 	}

@@ -69,7 +69,7 @@ namespace Correction.Helpers
             // stays on paper and an error is logged.
             if (KktIsElectronicMode)
             {
-                Logger.Log.Success("Установлен режим печати: на чековой ленте", writeToFile: false);
+                Logger.Log.Success("Установлен режим печати: на чековой ленте", false);
                 KktIsElectronicMode = false;
             }
             else
@@ -77,11 +77,11 @@ namespace Correction.Helpers
                 if (!string.IsNullOrEmpty(KktElectronicAddr))
                 {
                     KktIsElectronicMode = true;
-                    Logger.Log.Success($"Установлен режим печати: электронный чек. Реквизит 2108 (электронный адрес): \"{KktElectronicAddr}\"", writeToFile: false);
+                    Logger.Log.Success($"Установлен режим печати: электронный чек. Реквизит 1008 (электронный адрес): \"{KktElectronicAddr}\"", false);
                 }
                 else
                 {
-                    Logger.Log.Error("Ошибка! Не задан электронный адрес (KKT_Electronic_Addr)", writeToFile: false);
+                    Logger.Log.Error("Ошибка! Не задан электронный адрес (KKT_Electronic_Addr)", false);
                 }
             }
         }

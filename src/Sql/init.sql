@@ -1,0 +1,31 @@
+-- Документы, загруженные из ОФД. Скрипт выполняется при каждом запуске.
+-- Колонка kkt_reg_number добавляется Database.UpdateScript1.
+CREATE TABLE IF NOT EXISTS documents (
+    id INTEGER PRIMARY KEY AUTOINCREMENT,
+    ofd TEXT NOT NULL,
+    raw_document TEXT,
+    fn_serial_number TEXT NOT NULL,
+    document_type INTEGER NOT NULL,
+    accounting_type INTEGER NOT NULL,
+    date_time TEXT NOT NULL,
+    shift_number INTEGER NOT NULL,
+    fd_number INTEGER NOT NULL,
+    number_in_shift INTEGER NOT NULL,
+    fpd TEXT NOT NULL,
+    invariant_document TEXT,
+    error_flags INTEGER NOT NULL DEFAULT 0,
+    need_correction INTEGER NOT NULL DEFAULT 0,
+    document_status INTEGER NOT NULL DEFAULT -99,
+    queue_number INTEGER,
+    correction_reason INTEGER,
+    correction_document_date TEXT,
+    correction_document_number TEXT,
+    correction_cashier_name TEXT,
+    correction_cashier_taxpayer_id TEXT,
+    correction_attemps_count INTEGER NOT NULL DEFAULT 0,
+    correction_shift_state_before INTEGER,
+    correction_fd_number_before INTEGER,
+    correction_fd_number INTEGER,
+    correction_fpd TEXT,
+    UNIQUE (fn_serial_number, fd_number)
+);
