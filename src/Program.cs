@@ -168,7 +168,7 @@ namespace Correction
                     {
                         outputWriter.Write("----------------\n");
                         outputWriter.Write($"{sale.ItemName}\n");
-                        outputWriter.Write($"{sale.Price / 100} x {sale.Amount} == {sale.Cost / 100}\n");
+                        outputWriter.Write($"{sale.Price / 100m} x {sale.Amount} == {sale.Cost / 100m}\n");
                         outputWriter.Write($"{Utils.TaxIdToString(sale.TaxId)}     {sale.TaxSum:0.00}\n");
                         outputWriter.Write(
                             $"Признак предмета расчета (1212): {sale.ItemCategory} ({Utils.ItemCategoryToString(sale.ItemCategory)})\n");
@@ -181,17 +181,17 @@ namespace Correction
                     // Payment lines appear only for positive sums, so a card-only receipt shows no
                     // cash line.
                     outputWriter.Write("----------------\n");
-                    outputWriter.Write($"ИТОГО: {invariantDocument.TotalSum / 100}\n");
+                    outputWriter.Write($"ИТОГО: {invariantDocument.TotalSum / 100m}\n");
                     if (invariantDocument.CashSum > 0)
-                        outputWriter.Write($"Наличные: {invariantDocument.CashSum / 100}\n");
+                        outputWriter.Write($"Наличные: {invariantDocument.CashSum / 100m}\n");
                     if (invariantDocument.NonCashSum > 0)
-                        outputWriter.Write($"Безналичные: {invariantDocument.NonCashSum / 100}\n");
+                        outputWriter.Write($"Безналичные: {invariantDocument.NonCashSum / 100m}\n");
                     if (invariantDocument.PrepaymentSum > 0)
-                        outputWriter.Write($"Предоплата: {invariantDocument.PrepaymentSum / 100}\n");
+                        outputWriter.Write($"Предоплата: {invariantDocument.PrepaymentSum / 100m}\n");
                     if (invariantDocument.CreditSum > 0)
-                        outputWriter.Write($"Кредит: {invariantDocument.CreditSum / 100}\n");
+                        outputWriter.Write($"Кредит: {invariantDocument.CreditSum / 100m}\n");
                     if (invariantDocument.ConsiderationSum > 0)
-                        outputWriter.Write($"Встречное представление: {invariantDocument.ConsiderationSum / 100}\n");
+                        outputWriter.Write($"Встречное представление: {invariantDocument.ConsiderationSum / 100m}\n");
                     // A blank line, a row of asterisks and another blank line separate one
                     // document from the next.
                     outputWriter.Write("\n");

@@ -86,6 +86,8 @@ namespace Correction.Tests
             Assert.Contains("Коррекция прихода\nТип коррекции: самостоятельная коррекция\nКассир: Иванов И.И.\n", text);
             Assert.Contains("Дата совершения корректируемого расчета: 2024-03-01\n", text);
             Assert.Contains("Дополнительный реквизит кассового чека (1192): 400001\n", text);
+            Assert.Contains("Кофе\n100.5 x 1.0 == 100.5\n", text);
+            Assert.Contains("ИТОГО: 100.5\nНаличные: 100.5\n", text);
 
             Assert.Contains("Файл уже существует", Run("OutputToFile", $"{queue}\n{path}\n"));
             Assert.Equal(text, File.ReadAllText(path));
