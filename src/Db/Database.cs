@@ -245,7 +245,7 @@ namespace Correction.Db
             cmd.Parameters.AddWithValue("@kkt_reg_number", document.KktRegId);
             cmd.Parameters.AddWithValue("@document_type", document.ReceiptCode);
             cmd.Parameters.AddWithValue("@accounting_type", document.OperationType);
-            cmd.Parameters.AddWithValue("@date_time", document.DateTime);
+            cmd.Parameters.AddWithValue("@date_time", Utils.DateTimeToString(Utils.ParseDateTime(document.DateTime)));
             cmd.Parameters.AddWithValue("@shift_number", document.ShiftNumber);
             cmd.Parameters.AddWithValue("@fd_number", document.FiscalDocumentNumber);
             cmd.Parameters.AddWithValue("@number_in_shift", document.RequestNumber);
@@ -716,9 +716,9 @@ namespace Correction.Db
                     }
                     else if (option == 2)
                     {
-                        // Option 2 compares date_time as stored with the bound parameters, so the
-                        // result depends on the stored text format matching how the provider
-                        // renders DateTime values.
+                        // Option 2 compares date_time as text with the bound parameters; every
+                        // operator stores it as "yyyy-MM-dd HH:mm:ss", the form the provider
+                        // renders DateTime values in.
                         cmd.Parameters.AddWithValue("@date_from", dateFrom);
                         cmd.Parameters.AddWithValue("@date_to", dateTo);
                     }

@@ -59,6 +59,7 @@ namespace Correction.Tests
 
         [Theory]
         [InlineData("1\n2\n2\n", "3,4")]
+        [InlineData("2\n2024-03-01 10:00:00\n2024-03-01 10:05:00\n", "2")]
         [InlineData("3\n1\n3\n", "2,3")]
         public void Enqueue_TakesTheRangeOfFailedDocumentsOfTheDrive(string range, string expected)
         {
