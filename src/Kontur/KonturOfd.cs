@@ -200,9 +200,9 @@ namespace Correction.Kontur
                 else if (item.AdditionalData.ContainsKey("ndsNo")) ndsField = 6;
 
                 var itemCategory = 1;
-                try { Utils.ItemCategoryToString(item.PaymentSubject); } catch (System.Exception) { }
+                try { Utils.ItemCategoryToString(item.PaymentSubject); itemCategory = item.PaymentSubject; } catch (System.Exception) { }
                 var transferType = 4;
-                try { Utils.TransferTypeToString(item.PaymentMode); } catch (System.Exception) { }
+                try { Utils.TransferTypeToString(item.PaymentMode); transferType = item.PaymentMode; } catch (System.Exception) { }
 
 
                 // Fields not taken from the item are filled with constants.

@@ -6,6 +6,8 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Correction.Db;
 using Correction.Kontur;
+using Correction.Ofd;
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -32,7 +34,19 @@ namespace Correction.Tests
             Sql("DELETE FROM documents");
         }
 
-        public static string Run(string job, string input, params object[] args)
+        /// <summary>Runs one of Program's job methods.</summary>
+        public static string Run(string job, string input, params object[] args) =>
+            WithConsole(input, () => ProgramType.GetMethod(job, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+                .Invoke(null, args));
+
+        /// <summary>Menu 3 for the operator named, against the stand-in server.</summary>
+        public static string Load(string ofd, string input)
+        {
+            StartServer();
+            return WithConsole(input, () => OfdAdapterFactory.Create(ofd).LoadCheques());
+        }
+
+        private static string WithConsole(string input, Func<object> job)
         {
             var output = new StringWriter();
             var (stdin, stdout) = (Console.In, Console.Out);
@@ -40,9 +54,7 @@ namespace Correction.Tests
             Console.SetOut(output);
             try
             {
-                var result = ProgramType.GetMethod(job, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
-                    .Invoke(null, args);
-                (result as Task)?.GetAwaiter().GetResult();
+                (job() as Task)?.GetAwaiter().GetResult();
             }
             catch (TargetInvocationException e)
             {
@@ -54,6 +66,25 @@ namespace Correction.Tests
                 Console.SetOut(stdout);
             }
             return output.ToString();
+        }
+
+        private static WebApplication server;
+
+        /// <summary>The operators' stand-in server with its sample data, on the port of the tests' settings.</summary>
+        public static void StartServer()
+        {
+            if (server != null)
+                return;
+            server = OfdServer.OfdServer.Create(new[] { "--urls", "http://127.0.0.1:5081" });
+            server.StartAsync().GetAwaiter().GetResult();
+        }
+
+        /// <summary>A new server knows none of the tokens the old one issued.</summary>
+        public static void RestartServer()
+        {
+            server?.StopAsync().GetAwaiter().GetResult();
+            server = null;
+            StartServer();
         }
 
         public static object Sql(string sql, params (string, object)[] parameters)
