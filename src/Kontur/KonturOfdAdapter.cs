@@ -111,7 +111,7 @@ namespace Correction.Kontur
             }
         }
 
-        private static string OperationTypeToString(int accountingType)
+        internal static string OperationTypeToString(int accountingType)
         {
             switch (accountingType)
             {

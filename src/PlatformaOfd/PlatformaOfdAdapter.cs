@@ -1,5 +1,6 @@
 using Correction.Db;
 using Correction.Helpers;
+using Correction.Kontur;
 using Correction.Logger;
 using Correction.Ofd;
 using System;
@@ -46,7 +47,7 @@ namespace Correction.PlatformaOfd
                         Console.ForegroundColor = isNewDocument ? ConsoleColor.White : ConsoleColor.DarkGray;
                         Console.WriteLine($" [{counter}/{receipts.Count}] [{Utils.DateTimeToString(receipt.ReceiptDate)}], " +
                                           $"cмена {receipt.ShiftNumber}, ФД: {receipt.FiscalDocumentNumber} " +
-                                          $"тип: {receipt.OperationType}, ФПД={receipt.Fpd}");
+                                          $"тип: {KonturOfdAdapter.OperationTypeToString(receipt.OperationType)}, ФПД={receipt.Fpd}");
                     }
                 }
                 finally
