@@ -1,5 +1,7 @@
 using System;
 using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
 
 namespace Correction.Exception
 {
@@ -28,6 +30,17 @@ namespace Correction.Exception
             {
                 throw new HttpResponseException(response);
             }
+        }
+
+        /// <summary>
+        /// EnsureSuccessCode, then the JSON body; an empty body or the literal "null" is an invalid
+        /// result.
+        /// </summary>
+        public static async Task<T> ReadJsonAsync<T>(this HttpResponseMessage response)
+        {
+            response.EnsureSuccessCode();
+            return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync())
+                   ?? throw new InvalidOperationException("Invalid result");
         }
     }
 }

@@ -44,13 +44,7 @@ namespace Correction.PlatformaOfd
             {
                 client.DefaultRequestHeaders.Add("Token", Config.Instance.PlatformaOfdToken);
                 var httpResponse = await client.GetAsync(url);
-                httpResponse.EnsureSuccessCode();
-
-                var response = JsonConvert.DeserializeObject<TResponse>(await httpResponse.Content.ReadAsStringAsync());
-                if (response == null)
-                    throw new InvalidOperationException("Invalid result");
-
-                return response;
+                return await httpResponse.ReadJsonAsync<TResponse>();
             }
         }
 

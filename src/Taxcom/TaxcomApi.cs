@@ -33,11 +33,7 @@ namespace Correction.Taxcom
                 var content = new StringContent(JsonConvert.SerializeObject(loginRequest), Encoding.UTF8, "application/json");
 
                 var httpResponse = await client.PostAsync($"{Config.Instance.TaxcomApiBaseUrl}/API/v2/Login", content);
-                httpResponse.EnsureSuccessCode();
-
-                var loginResponse = JsonConvert.DeserializeObject<LoginResponse>(await httpResponse.Content.ReadAsStringAsync());
-                if (loginResponse == null)
-                    throw new InvalidOperationException("Invalid result");
+                var loginResponse = await httpResponse.ReadJsonAsync<LoginResponse>();
 
                 Console.WriteLine("Авторизация пройдена успешно");
 
@@ -78,13 +74,7 @@ namespace Correction.Taxcom
             {
                 client.DefaultRequestHeaders.Add("Session-Token", sessionToken);
                 var httpResponse = await client.GetAsync(url);
-                httpResponse.EnsureSuccessCode();
-
-                var response = JsonConvert.DeserializeObject<TResponse>(await httpResponse.Content.ReadAsStringAsync());
-                if (response == null)
-                    throw new InvalidOperationException("Invalid result");
-
-                return response;
+                return await httpResponse.ReadJsonAsync<TResponse>();
             }
         }
 

@@ -12,9 +12,6 @@ namespace Correction.Tests
 {
     public class DownloadTests
     {
-        private static string Flags(string where = "1 = 1") =>
-            (string)Sql($"SELECT group_concat(r) FROM (SELECT fd_number || ':' || need_correction || ':' || error_flags || ':' || document_status AS r FROM documents WHERE {where} ORDER BY fd_number)");
-
         private static InvariantDocument Invariant(int fd) =>
             JsonConvert.DeserializeObject<InvariantDocument>((string)Sql("SELECT invariant_document FROM documents WHERE fd_number = @fd", ("@fd", fd)));
 
@@ -49,10 +46,8 @@ namespace Correction.Tests
             Load("Taxcom", "1\n2\n");
             Assert.Equal(6, Number("SELECT COUNT(*) FROM documents"));
 
-            var queue = Enqueue(1, 6);
-            var length = File.Exists(Path.Combine(WorkDir, "atol-journal.txt")) ? File.ReadAllText(Path.Combine(WorkDir, "atol-journal.txt")).Length : 0;
-            Assert.Contains("Будет распечатано чеков коррекции: 4", Run("PrintCheques", $"{queue}\ny\n"));
-            var printed = File.ReadAllText(Path.Combine(WorkDir, "atol-journal.txt")).Substring(length);
+            var (printOutput, printed) = Print(Enqueue(1, 6));
+            Assert.Contains("Будет распечатано чеков коррекции: 4", printOutput);
             Assert.Contains("65631=Сахар, кг; 65632=90; 65633=0.5; 65634=45", printed);
             Assert.Contains("1192=2100000003; 65545=8", printed);
         }

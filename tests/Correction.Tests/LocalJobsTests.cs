@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Atol.Drivers10.Fptr;
 using Correction.Atol;
 using Correction.Db;
 using Correction.Helpers;
@@ -12,13 +11,6 @@ namespace Correction.Tests
 {
     public class LocalJobsTests
     {
-        private static readonly string Journal = Path.Combine(WorkDir, Fptr.JournalFile);
-
-        private static string JournalSince(long length) =>
-            File.Exists(Journal) ? File.ReadAllText(Journal).Substring((int)length) : "";
-
-        private static long JournalLength() => File.Exists(Journal) ? File.ReadAllText(Journal).Length : 0;
-
         [Fact]
         public void Start_RerunsOnExistingFileAddsRegisterNumberAndFindsAnotherDrive()
         {
@@ -99,13 +91,9 @@ namespace Correction.Tests
         {
             Start();
             Seed((1, 1, "2024-03-01T10:00:00", true, false), (2, 1, "2024-03-01T10:05:00", true, false));
-            var queue = Enqueue(1, 2);
-            var length = JournalLength();
-
-            var output = Run("PrintCheques", $"{queue}\ny\n");
+            var (output, printed) = Print(Enqueue(1, 2));
 
             Assert.Equal(2, Regex.Matches(output, "Успешно распечатан чек коррекции").Count);
-            var printed = JournalSince(length);
             var receipts = Regex.Matches(printed, @"^Receipt (\d+) FPD (\d+)", RegexOptions.Multiline);
             Assert.Equal(2, receipts.Count);
             Assert.Contains("1021=Иванов И.И.", printed);
@@ -122,14 +110,11 @@ namespace Correction.Tests
         {
             Start();
             Seed((1, 1, "2024-03-01T10:00:00", true, true), (2, 1, "2024-03-01T10:05:00", true, false));
-            var queue = Enqueue(1, 2);
-            var length = JournalLength();
-
-            var output = Run("PrintCheques", $"{queue}\ny\n");
+            var (output, printed) = Print(Enqueue(1, 2));
 
             Assert.Contains("меньше итога чека", output);
             Assert.Contains("Печать чеков остановлена.", output);
-            Assert.Equal("", JournalSince(length));
+            Assert.Equal("", printed);
             Assert.Equal(1, Number("SELECT correction_attemps_count FROM documents WHERE fd_number = 1"));
             Assert.Equal(0, Number("SELECT correction_attemps_count FROM documents WHERE fd_number = 2"));
             Assert.Equal(2, Number("SELECT COUNT(*) FROM documents WHERE document_status = @s", ("@s", (int)AppDocumentStatus.Queued)));
@@ -160,20 +145,20 @@ namespace Correction.Tests
             Start();
             Seed((1, 1, "2024-03-01T10:00:00", true, false));
             var queue = Enqueue(1, 1);
-            var length = JournalLength();
 
             Config.Instance.ToggleKktElectronicMode();
+            string printed;
             try
             {
-                Run("PrintCheques", $"{queue}\ny\n");
+                printed = Print(queue).printed;
             }
             finally
             {
                 Config.Instance.ToggleKktElectronicMode();
             }
 
-            Assert.Contains("1008=buyer@example.com", JournalSince(length));
-            Assert.Contains("65572=True", JournalSince(length));
+            Assert.Contains("1008=buyer@example.com", printed);
+            Assert.Contains("65572=True", printed);
         }
     }
 }

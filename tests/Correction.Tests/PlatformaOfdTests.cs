@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Correction.PlatformaOfd;
 using Newtonsoft.Json;
@@ -19,17 +18,13 @@ namespace Correction.Tests
 
             Assert.Contains("Загружены чеки [2024-03-01 00:00:00 - 2024-03-01 23:59:59] (2)", output);
             Assert.Contains("Загружены чеки [2024-03-02 00:00:00 - 2024-03-02 23:59:59] (2)", output);
-            Assert.Equal("201:0:0:0,202:1:1:1,203:1:2:1,204:0:0:0", Sql(
-                "SELECT group_concat(r) FROM (SELECT fd_number || ':' || need_correction || ':' || error_flags || ':' || document_status AS r FROM documents ORDER BY fd_number)"));
+            Assert.Equal("201:0:0:0,202:1:1:1,203:1:2:1,204:0:0:0", Flags());
             Assert.Equal("2024-03-01 15:00:00", Sql("SELECT date_time FROM documents WHERE fd_number = 202"));
             Load("PlatformaOfd", "2024-03-01 00:00:00\n2024-03-02 23:59:59\n");
             Assert.Equal(4, Number("SELECT COUNT(*) FROM documents"));
 
-            var queue = Enqueue(201, 204);
-            var journal = Path.Combine(WorkDir, "atol-journal.txt");
-            var length = File.Exists(journal) ? File.ReadAllText(journal).Length : 0;
-            Assert.Contains("Будет распечатано чеков коррекции: 2", Run("PrintCheques", $"{queue}\ny\n"));
-            var printed = File.ReadAllText(journal).Substring(length);
+            var (printOutput, printed) = Print(Enqueue(201, 204));
+            Assert.Contains("Будет распечатано чеков коррекции: 2", printOutput);
             Assert.Contains("65569=6; 65631=Сахар, кг; 65632=90; 65633=0.5; 65634=45", printed);
             Assert.Contains("65569=7; 65631=Капучино; 65632=220; 65633=1; 65634=220", printed);
             Assert.Contains("Payment 65564=1; 65565=265", printed);

@@ -4,6 +4,7 @@ using System.Data.SQLite;
 using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
+using Atol.Drivers10.Fptr;
 using Correction.Db;
 using Correction.Kontur;
 using Correction.Ofd;
@@ -98,6 +99,10 @@ namespace Correction.Tests
             return command.ExecuteScalar();
         }
 
+        /// <summary>fd_number:need_correction:error_flags:document_status of every document.</summary>
+        public static string Flags() =>
+            (string)Sql("SELECT group_concat(r) FROM (SELECT fd_number || ':' || need_correction || ':' || error_flags || ':' || document_status AS r FROM documents ORDER BY fd_number)");
+
         public static long Number(string sql, params (string, object)[] parameters) =>
             Convert.ToInt64(Sql(sql, parameters));
 
@@ -133,6 +138,15 @@ namespace Correction.Tests
                 });
             }
             Database.Instance.CommitTransaction(transaction);
+        }
+
+        /// <summary>Menu 6 for the queue: what it wrote and what the register's journal gained.</summary>
+        public static (string output, string printed) Print(int queue)
+        {
+            var journal = Path.Combine(WorkDir, Fptr.JournalFile);
+            var length = File.Exists(journal) ? File.ReadAllText(journal).Length : 0;
+            var output = Run("PrintCheques", $"{queue}\ny\n");
+            return (output, File.Exists(journal) ? File.ReadAllText(journal).Substring(length) : "");
         }
 
         /// <summary>Menu 4 by document numbers; returns the new queue's number.</summary>
