@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -29,6 +30,7 @@ namespace Correction.Tests
         public static void Start()
         {
             Environment.CurrentDirectory = WorkDir;
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             var database = new Database();
             database.Initialize();
             database.UpdateScript1();
