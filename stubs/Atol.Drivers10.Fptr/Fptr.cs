@@ -49,7 +49,6 @@ namespace Atol.Drivers10.Fptr
             FiscalSign = 65626, TagValue = 65624, PositionSum = 65634, PaymentSum = 65565;
         private const uint DataTypeShiftState = 14, FnDataTypeLastDocument = 5, ShiftOpen = 1;
 
-        private readonly Dictionary<string, string> settings = new Dictionary<string, string>();
         private readonly Dictionary<int, object> input = new Dictionary<int, object>();
         private readonly Dictionary<int, object> output = new Dictionary<int, object>();
         private Dictionary<int, object> cashier = new Dictionary<int, object>();
@@ -63,7 +62,10 @@ namespace Atol.Drivers10.Fptr
 
         public string version() => "10 (stand-in)";
 
-        public void setSingleSetting(string key, string value) => settings[key] = value;
+        /// <summary>Connection settings: there is no device to connect to, so they are not kept.</summary>
+        public void setSingleSetting(string key, string value)
+        {
+        }
 
         public int applySingleSettings() => Ok();
 
