@@ -325,10 +325,10 @@ namespace Correction
                 }
                 catch (System.Exception e)
                 {
-                    Log.Error("Ошибка: $" + e.Message + ". Печать чеков остановлена.", false);
+                    Log.Error("Ошибка: " + e.Message + ". Печать чеков остановлена.", false);
 
                     // прекратить печать остальных чеков
-                    throw;
+                    break;
                 }
 
                 // выполнить паузу
