@@ -15,8 +15,8 @@ namespace Correction.Ofd
     public class TaxcomAdapter : BaseOfdAdapter
     {
         /// <summary>
-        /// Walks each shift in the range page by page; an HTTP error ends only the current shift,
-        /// and the next shift still runs.
+        /// Walks each shift in the range page by page; an HTTP error on a page ends only the current
+        /// shift, one on a document skips only that document, and the next shift still runs.
         /// </summary>
         public override async Task LoadCheques()
         {
@@ -61,7 +61,16 @@ namespace Correction.Ofd
                     {
                         documentCounter++;
                         // Получаем детальные данные по документу
-                        var documentInfo = await TaxcomApi.Instance.GetDocumentInfo(fnSerialNumber, document.FdNumber);
+                        DocumentInfoResponse documentInfo;
+                        try
+                        {
+                            documentInfo = await TaxcomApi.Instance.GetDocumentInfo(fnSerialNumber, document.FdNumber);
+                        }
+                        catch (HttpResponseException e)
+                        {
+                            Log.Error($"  Смена {shiftNumber}, номер документа: {document.FdNumber}, ошибка {(int)e.Response.StatusCode} ({e.Response.ReasonPhrase})");
+                            continue;
+                        }
 
                         // Получаем признак "новый документ" сразу, т.к. далее код логического разбора документа
                         // может вносить изменения в таблицу TAXCOM_DOCUMENTS, например, устанавливать код ошибки 2108

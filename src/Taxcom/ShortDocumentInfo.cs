@@ -75,8 +75,9 @@ namespace Correction.Taxcom
         public long NdsC20 { get; set; }
 
         /// <summary>
-        /// Maps Income to 1, IncomeReturn to 2, Expenditure to 3 and ExpenditureReturn to 4. Any
-        /// other value, including null, throws, which fails deserialization of the whole response.
+        /// Maps Income to 1, IncomeReturn to 2, Expenditure to 3 and ExpenditureReturn to 4; a
+        /// document other than a receipt has none and keeps 0. Any other value throws, which fails
+        /// deserialization of the whole response.
         /// </summary>
         [OnDeserialized]
         void OnDeserializedMethod(StreamingContext context) {
@@ -93,6 +94,8 @@ namespace Correction.Taxcom
                     break;
                 case "ExpenditureReturn":
                     AccountingTypeNum = 4;
+                    break;
+                case null:
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("Unknown accountingType value: " + AccountingType);

@@ -51,7 +51,7 @@ public static class OfdServer
                 return Results.Unauthorized();
             var document = taxcomDocuments.FirstOrDefault(d =>
                 (string?)d!["list"]!["fnFactoryNumber"] == fn && (int)d["list"]!["fdNumber"]! == fd);
-            return document == null
+            return document?["document"] == null
                 ? Results.NotFound()
                 : Results.Ok(new { reportDate = DateTime.Now.ToString("s"), documentType = "receipt", document = document["document"]!.DeepClone() });
         });

@@ -37,13 +37,14 @@ namespace Correction.Tests
 
             var output = Load("Taxcom", "1\n4\n");
 
+            Assert.Contains("Смена 2, номер документа: 7, ошибка 404", output);
             Assert.Contains("Смена 3, ошибка 404", output);
-            Assert.Contains("Смена 4, номер документа: 6 (1/1)", output);
-            Assert.Equal("1:0:0:0,2:1:1:1,3:1:1:1,4:1:1:1,5:0:0:0,6:1:1:1", Flags());
+            Assert.Contains("Смена 4, номер документа: 8 (2/2), Тип: N/A", output);
+            Assert.Equal("1:0:0:0,2:1:1:1,3:1:1:1,4:1:1:1,5:0:0:0,6:1:1:1,8:0:0:0", Flags());
             Assert.Equal("0001234567012345", Sql("SELECT kkt_reg_number FROM documents WHERE fd_number = 2"));
 
             Load("Taxcom", "1\n2\n");
-            Assert.Equal(6, Number("SELECT COUNT(*) FROM documents"));
+            Assert.Equal(7, Number("SELECT COUNT(*) FROM documents"));
 
             var (printOutput, printed) = Print(Enqueue(1, 6));
             Assert.Contains("Будет распечатано чеков коррекции: 4", printOutput);
