@@ -60,11 +60,8 @@ namespace Correction.PlatformaOfd
         [JsonProperty("tag")]
         public int Tag { get; set; }
 
-        /// <summary>
-        /// Message is typed int, so a text message in the JSON cannot be read into it.
-        /// </summary>
         [JsonProperty("message")]
-        public int Message { get; set; }
+        public string Message { get; set; }
     }
 
     /// <summary>
