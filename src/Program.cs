@@ -452,14 +452,19 @@ namespace Correction
         {
             while (true)
             {
-                if (Console.KeyAvailable)
+                // Console.In holds this lock while a line is read, so keys typed at a prompt are
+                // left to that prompt.
+                lock (Console.In)
                 {
-                    var key = Console.ReadKey(true);
-
-                    // Проверяем Ctrl+P
-                    if (key.Key == ConsoleKey.P && (key.Modifiers & ConsoleModifiers.Control) != 0)
+                    if (Console.KeyAvailable)
                     {
-                        Config.Instance.ToggleKktElectronicMode();
+                        var key = Console.ReadKey(true);
+
+                        // Проверяем Ctrl+P
+                        if (key.Key == ConsoleKey.P && (key.Modifiers & ConsoleModifiers.Control) != 0)
+                        {
+                            Config.Instance.ToggleKktElectronicMode();
+                        }
                     }
                 }
 
