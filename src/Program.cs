@@ -493,7 +493,7 @@ namespace Correction
             {
                 Log.Error("База данных содержит несовместимые данные! Продолжение невозможно", false);
                 Console.ReadKey();
-                return;
+                Environment.Exit(-1);
             }
 
             while (true)

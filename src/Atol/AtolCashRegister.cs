@@ -69,7 +69,9 @@ namespace Correction.Atol
 			if (connected)
 				return;
 
-			driver = new Fptr();
+			// A driver left by a failed attempt is reused, so retries create no more of them.
+			if (driver == null)
+				driver = new Fptr();
 
 			var version = driver.version();
 

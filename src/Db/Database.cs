@@ -219,9 +219,9 @@ namespace Correction.Db
             ProcessedDocumentInfo processedDocumentInfo
         )
         {
-            // The command joins the caller's transaction and is not disposed here; the caller must
-            // finish the batch with CommitTransaction, which also closes the connection.
-            var cmd = transaction.connection.CreateCommand();
+            // The command joins the caller's transaction; the caller must finish the batch with
+            // CommitTransaction, which also closes the connection.
+            using var cmd = transaction.connection.CreateCommand();
             cmd.Transaction = transaction.transaction;
             // INSERT OR IGNORE silently skips a row that breaks a uniqueness rule, so reloading
             // the same receipts within a batch is harmless and leaves existing rows and their
@@ -268,7 +268,7 @@ namespace Correction.Db
             ProcessedDocumentInfo processedDocumentInfo
         )
         {
-            var cmd = transaction.connection.CreateCommand();
+            using var cmd = transaction.connection.CreateCommand();
             cmd.Transaction = transaction.transaction;
             cmd.CommandText = @"INSERT OR IGNORE INTO documents 
                 (ofd, raw_document, fn_serial_number, kkt_reg_number, document_type, accounting_type, date_time, shift_number,
