@@ -261,7 +261,7 @@ namespace Correction
 
                 var interactiveResolve = false;
 
-                (int ShiftStatus, int ShiftNumber, string Fpd) status;
+                (int ShiftStatus, int FdNumber, string Fpd) status;
                 try
                 {
                     status = atol.GetCashRegisterStatus();
@@ -284,7 +284,7 @@ namespace Correction
                     // not reported by the register API, so the later status check is the only
                     // proof that a receipt was printed.
                     Database.Instance.SetStatusInProgress(document.FnFactoryNumber,
-                        document.Fpd, status.ShiftNumber, status.ShiftStatus);
+                        document.Fpd, status.FdNumber, status.ShiftStatus);
 
                     // Opening, positions and closing run as one unit; any exception switches the
                     // next resolve to interactive mode.
@@ -306,11 +306,11 @@ namespace Correction
                 bool isFailed;
                 try
                 {
-                    var newFdNumber = ResolveDocumentInProgress(interactiveResolve, out isFailed);
+                    var newFpd = ResolveDocumentInProgress(interactiveResolve, out isFailed);
 
                     documentInfoStr = $"[{documentCount}/{documentsCount}] смена {document.ShiftNumber}, "
                                       + $"номер документа: {document.FdNumber}, " +
-                                      "ФПД(исходный чек)=" + document.Fpd + ", ФПД=" + newFdNumber;
+                                      "ФПД(исходный чек)=" + document.Fpd + ", ФПД=" + newFpd;
 
                     // A document that failed to print stops the whole run, so later documents are
                     // not printed out of order.
@@ -401,7 +401,7 @@ namespace Correction
             // A document is marked completed when the register's current counter has moved past
             // the value saved before printing. Otherwise the document is marked failed and
             // isFailed is set.
-            if (status.ShiftNumber > document.CorrectionFdNumberBefore)
+            if (status.FdNumber > document.CorrectionFdNumberBefore)
             {
                 // Чек коррекции был успешно распечатан
                 // ФН выдал номер фискального документа бо́льший, чем ранее, когда нам был выдан номер ФД
@@ -409,7 +409,7 @@ namespace Correction
                     Log.Info("Чек коррекции был успешно распечатан.");
 
                 Database.Instance.SetStatusCompleted(document.FnFactoryNumber,
-                    document.Fpd, status.ShiftNumber, status.Fpd);
+                    document.Fpd, status.FdNumber, status.Fpd);
             }
             else
             {

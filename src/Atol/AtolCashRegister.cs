@@ -159,7 +159,7 @@ namespace Correction.Atol
 			return false;
 		}
 
-		public (int ShiftStatus, int ShiftNumber, string Fpd) GetCashRegisterStatus()
+		public (int ShiftStatus, int FdNumber, string Fpd) GetCashRegisterStatus()
 		{
 			driver.setParam(65587, 14u);
 			ExecuteWithHandling(() => driver.queryData());
@@ -167,10 +167,10 @@ namespace Correction.Atol
 
 			driver.setParam(65622, 5u);
 			ExecuteWithHandling(() => driver.fnQueryData());
-			var documentStatus = (int)driver.getParamInt(65598);
-			var documentStatusDescription = driver.getParamString(65626);
+			var fdNumber = (int)driver.getParamInt(65598);
+			var fpd = driver.getParamString(65626);
 
-			return (shiftStatus, documentStatus, documentStatusDescription);
+			return (shiftStatus, fdNumber, fpd);
 		}
 
 		/// <summary>
