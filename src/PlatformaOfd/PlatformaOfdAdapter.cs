@@ -96,7 +96,7 @@ namespace Correction.PlatformaOfd
             if (receiptStatus.Status == "OK")
                 return (0, 0, Status.Success);
 
-            var errorFlags = receiptStatus.Receipts != null && receiptStatus.Receipts.Any(message => message.Tag == 2108)
+            var errorFlags = receiptStatus.Messages != null && receiptStatus.Messages.Any(message => message.Tag == 2108)
                 ? ErrorFlags.ErrorUnit2108
                 : ErrorFlags.UploadToFnsFailed;
             return ((int)errorFlags, 1, Status.Error);

@@ -82,11 +82,8 @@ namespace Correction.PlatformaOfd
         [JsonProperty("document")]
         public ShortReceiptDto Document { get; set; }
 
-        /// <summary>
-        /// Despite the name, this holds the messages attached to the document, not receipts.
-        /// </summary>
         [JsonProperty("messages")]
-        public List<ShortReceiptMessage> Receipts { get; set; }
+        public List<ShortReceiptMessage> Messages { get; set; }
     }
 
 }
