@@ -188,16 +188,16 @@ namespace Correction.Kontur
             foreach (var item in receipt.Items)
             {
                 // 1 - tax_nds_18, 2 - tax_nds_10, 5 - tax_nds_0, 6 - tax_no_nds 3 - calculated_18_118, 4 - calculated_10_110
-                var ndsField = 6;
+                var taxId = 6;
                 // The tax id comes from which tax key appears among the item's extra JSON fields.
                 // The first match in this order wins, and 20% and 18% map to the same id. With no
                 // key the default 6 stays.
-                if (item.AdditionalData.ContainsKey("nds20") || item.AdditionalData.ContainsKey("nds18")) ndsField = 1;
-                else if (item.AdditionalData.ContainsKey("nds10")) ndsField = 2;
-                else if (item.AdditionalData.ContainsKey("ndsCalculated20") || item.AdditionalData.ContainsKey("ndsCalculated18")) ndsField = 3;
-                else if (item.AdditionalData.ContainsKey("ndsCalculated10")) ndsField = 4;
-                else if (item.AdditionalData.ContainsKey("nds0")) ndsField = 5;
-                else if (item.AdditionalData.ContainsKey("ndsNo")) ndsField = 6;
+                if (item.AdditionalData.ContainsKey("nds20") || item.AdditionalData.ContainsKey("nds18")) taxId = 1;
+                else if (item.AdditionalData.ContainsKey("nds10")) taxId = 2;
+                else if (item.AdditionalData.ContainsKey("ndsCalculated20") || item.AdditionalData.ContainsKey("ndsCalculated18")) taxId = 3;
+                else if (item.AdditionalData.ContainsKey("ndsCalculated10")) taxId = 4;
+                else if (item.AdditionalData.ContainsKey("nds0")) taxId = 5;
+                else if (item.AdditionalData.ContainsKey("ndsNo")) taxId = 6;
 
                 var itemCategory = 1;
                 try { Utils.ItemCategoryToString(item.PaymentSubject); itemCategory = item.PaymentSubject; } catch (System.Exception) { }
@@ -213,7 +213,7 @@ namespace Correction.Kontur
                     ItemCategory = itemCategory,
                     ItemName = item.ItemName,
                     Price = (int)item.Price,
-                    TaxId = ndsField,
+                    TaxId = taxId,
                     TaxSum = 0,
                     TransferType = transferType,
                     Unit = 0,
@@ -300,7 +300,7 @@ namespace Correction.Kontur
     public class Receipt
     {
         [JsonProperty("receipt")]
-        public ReceiptDto receiptDto { get; set; }
+        public ReceiptDto ReceiptDto { get; set; }
     }
 
     public class ReceiptDto

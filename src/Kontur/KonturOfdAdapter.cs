@@ -54,25 +54,25 @@ namespace Correction.Kontur
                 try
                 {
                     // Sorted by document number so the console output follows fiscal order.
-                    foreach (var document in receipts.OrderBy(receipt => receipt.receiptDto.FiscalDocumentNumber))
+                    foreach (var document in receipts.OrderBy(receipt => receipt.ReceiptDto.FiscalDocumentNumber))
                     {
                         counter++;
 
                         // Проверяем, есть ли документ в файлах "не выгруженные"/"выгруженные" из Контур.ОФД
-                        var isFailed = failedDocuments.Any(doc => doc.Item1 == document.receiptDto.FiscalDriveNumber && doc.Item2 == document.receiptDto.FiscalDocumentNumber);
-                        var isSuccess = successDocuments.Any(doc => doc.Item1 == document.receiptDto.FiscalDriveNumber && doc.Item2 == document.receiptDto.FiscalDocumentNumber);
+                        var isFailed = failedDocuments.Any(doc => doc.Item1 == document.ReceiptDto.FiscalDriveNumber && doc.Item2 == document.ReceiptDto.FiscalDocumentNumber);
+                        var isSuccess = successDocuments.Any(doc => doc.Item1 == document.ReceiptDto.FiscalDriveNumber && doc.Item2 == document.ReceiptDto.FiscalDocumentNumber);
 
                         // A document must be in exactly one xlsx file; otherwise the status is
                         // unknown and the whole load stops, not just this day.
                         if (!isFailed && !isSuccess)
                         {
-                            Log.Error($"Документ с номером {document.receiptDto.FiscalDocumentNumber} не найден в xlsx-выгрузке! Операция прервана");
+                            Log.Error($"Документ с номером {document.ReceiptDto.FiscalDocumentNumber} не найден в xlsx-выгрузке! Операция прервана");
                             return;
                         }
 
                         if (isFailed && isSuccess)
                         {
-                            Log.Error($"Документ с номером {document.receiptDto.FiscalDocumentNumber} не может быть одновременно в двух xlsx файлах! Операция прервана");
+                            Log.Error($"Документ с номером {document.ReceiptDto.FiscalDocumentNumber} не может быть одновременно в двух xlsx файлах! Операция прервана");
                             return;
                         }
 
@@ -89,16 +89,16 @@ namespace Correction.Kontur
 
                         // Existence is checked by drive and document number, so loading the same
                         // dates again adds no duplicates.
-                        var isNewDocument = !Database.Instance.CheckDocumentExistsByDocumentNumber(document.receiptDto.FiscalDriveNumber, document.receiptDto.FiscalDocumentNumber);
+                        var isNewDocument = !Database.Instance.CheckDocumentExistsByDocumentNumber(document.ReceiptDto.FiscalDriveNumber, document.ReceiptDto.FiscalDocumentNumber);
                         if (isNewDocument)
-                            Database.Instance.AddKonturOfdDocument(transaction, document.receiptDto, processedDocument);
+                            Database.Instance.AddKonturOfdDocument(transaction, document.ReceiptDto, processedDocument);
 
                         // Colours here are the reverse of the Taxcom adapter: new error documents
                         // are dark red and existing ones bright red.
                         Console.ForegroundColor = isNewDocument ? (needCorrection == 0 ? ConsoleColor.White : ConsoleColor.DarkRed) : (needCorrection == 0 ? ConsoleColor.DarkGray : ConsoleColor.Red);
-                        var statusMsg = $" [{counter}/{receipts.Count}] [{document.receiptDto.DateTime:yyyy-MM-dd HH:mm:ss}], " +
-                                        $"cмена {document.receiptDto.ShiftNumber}, " + $"ФД: {document.receiptDto.FiscalDocumentNumber} " + $"тип: {OperationTypeToString(document.receiptDto.OperationType)}, " +
-                                        $"ФПД={document.receiptDto.FiscalSign}";
+                        var statusMsg = $" [{counter}/{receipts.Count}] [{document.ReceiptDto.DateTime:yyyy-MM-dd HH:mm:ss}], " +
+                                        $"cмена {document.ReceiptDto.ShiftNumber}, " + $"ФД: {document.ReceiptDto.FiscalDocumentNumber} " + $"тип: {OperationTypeToString(document.ReceiptDto.OperationType)}, " +
+                                        $"ФПД={document.ReceiptDto.FiscalSign}";
                         if (needCorrection != 0)
                             statusMsg += $" Ошибка выгрузки в ФНС!";
                         Console.WriteLine(statusMsg);
