@@ -196,7 +196,7 @@ namespace Correction.Db
                 {
                     // The IN list is built only from placeholder names @fn0, @fn1 and so on, never
                     // from the values, and each value is bound below under the matching index.
-                    cmd.CommandText = $"SELECT COUNT(*) FROM documents WHERE fn_serial_number not in ({JoinStrings(fnSerialNumbers)})";
+                    cmd.CommandText = $"SELECT COUNT(*) FROM documents WHERE fn_serial_number not in ({FnParameterNames(fnSerialNumbers)})";
                     for (int i = 0; i < fnSerialNumbers.Length; i++)
                         cmd.Parameters.AddWithValue($"@fn{i}", fnSerialNumbers[i]);
                     long count = (long)cmd.ExecuteScalar();
@@ -814,7 +814,7 @@ namespace Correction.Db
             }
         }
 
-        private string JoinStrings(string[] values)
+        private string FnParameterNames(string[] values)
         {
             return string.Join(",", values.Select((v, i) => $"@fn{i}"));
         }
