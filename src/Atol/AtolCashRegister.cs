@@ -264,8 +264,8 @@ namespace Correction.Atol
 		{
 			return accountingType switch
 			{
-				1 => 7,
-				2 => 8,
+				(int)AccountingType.Income => 7,
+				(int)AccountingType.IncomeReturn => 8,
 				_ => throw new InvalidOperationException($"Unknown accountingType value: {accountingType}")
 			};
 		}

@@ -337,7 +337,7 @@ namespace Correction.Db
                         cmd.ExecuteNonQuery();
                         return true;
                     }
-                    catch (SQLiteException ex) when (ex.ErrorCode == 19) // 19 - SQLITE_CONSTRAINT (ошибка вставки дубля)
+                    catch (SQLiteException ex) when (ex.ErrorCode == (int)SQLiteErrorCode.Constraint) // ошибка вставки дубля
                     {
                         return false;
                     }
@@ -381,7 +381,7 @@ namespace Correction.Db
                         cmd.ExecuteNonQuery();
                         return true;
                     }
-                    catch (SQLiteException ex) when (ex.ErrorCode == 19) // 19 - SQLITE_CONSTRAINT (ошибка вставки дубля)
+                    catch (SQLiteException ex) when (ex.ErrorCode == (int)SQLiteErrorCode.Constraint) // ошибка вставки дубля
                     {
                         return false;
                     }

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Correction.Exception;
+using Correction.Db;
 using Correction.Logger;
 
 namespace Correction.Helpers
@@ -271,9 +272,9 @@ namespace Correction.Helpers
             // only 0 to 2.
             return shiftState switch
             {
-                0 => "закрыта",
-                1 => "открыта",
-                2 => "смена истекла",
+                Defs.ShiftStateClosed => "закрыта",
+                Defs.ShiftStateOpen => "открыта",
+                Defs.ShiftStateExpired => "смена истекла",
                 _ => throw new ArgumentOutOfRangeException(nameof(shiftState))
             };
         }

@@ -115,10 +115,10 @@ namespace Correction.Kontur
         {
             switch (accountingType)
             {
-                case 1: return "Приход";
-                case 2: return "Возврат прихода";
-                case 3: return "Расход";
-                case 4: return "Возврат расхода";
+                case (int)AccountingType.Income: return "Приход";
+                case (int)AccountingType.IncomeReturn: return "Возврат прихода";
+                case (int)AccountingType.Expenditure: return "Расход";
+                case (int)AccountingType.ExpenditureReturn: return "Возврат расхода";
                 default: return "N/A";
             }
         }

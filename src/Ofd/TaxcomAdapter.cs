@@ -179,7 +179,7 @@ namespace Correction.Ofd
             // Unit checks apply only to format version 4, document type 3 and accounting types 1
             // or 2; other documents always come out without error.
             var needReceipCheck = ffdVersion == 4 && shortDocumentInfo.DocumentType == 3 &&
-                                  (shortDocumentInfo.AccountingTypeNum == 1 || shortDocumentInfo.AccountingTypeNum == 2);
+                                  (shortDocumentInfo.AccountingTypeNum == (int)AccountingType.Income || shortDocumentInfo.AccountingTypeNum == (int)AccountingType.IncomeReturn);
 
             var error2108Flag = false;
 

@@ -84,16 +84,16 @@ namespace Correction.Taxcom
             switch (AccountingType)
             {
                 case "Income":
-                    AccountingTypeNum = 1;
+                    AccountingTypeNum = (int)Db.AccountingType.Income;
                     break;
                 case "IncomeReturn":
-                    AccountingTypeNum = 2;
+                    AccountingTypeNum = (int)Db.AccountingType.IncomeReturn;
                     break;
                 case "Expenditure":
-                    AccountingTypeNum = 3;
+                    AccountingTypeNum = (int)Db.AccountingType.Expenditure;
                     break;
                 case "ExpenditureReturn":
-                    AccountingTypeNum = 4;
+                    AccountingTypeNum = (int)Db.AccountingType.ExpenditureReturn;
                     break;
                 case null:
                     break;
