@@ -209,7 +209,7 @@ namespace Correction
         private static async Task PrintCheques()
         {
             // Nothing is read from the user when the register cannot be reached.
-            Atol.AtolCashRegister atol = AtolCashRegister.Instance;
+            var atol = AtolCashRegister.Instance;
             if (!atol.EnsureConnected())
                 return;
 
@@ -332,11 +332,11 @@ namespace Correction
                 }
 
                 // выполнить паузу
-                foreach (var key2 in Config.Instance.Pauses.Keys.OrderByDescending(ch => ch))
+                foreach (var pauseEach in Config.Instance.Pauses.Keys.OrderByDescending(ch => ch))
                 {
-                    if (Config.Instance.Pauses.TryGetValue(key2, out var pauseValue))
+                    if (Config.Instance.Pauses.TryGetValue(pauseEach, out var pauseValue))
                     {
-                        if (documentCount % key2 == 0)
+                        if (documentCount % pauseEach == 0)
                         {
                             await Utils.PauseWithProgressBar(pauseValue);
                             break;
@@ -352,7 +352,7 @@ namespace Correction
         /// </summary>
         private static void PrintCorrectionCheque(ProcessedDocumentInfo document)
         {
-            var atol = Atol.AtolCashRegister.Instance;
+            var atol = AtolCashRegister.Instance;
             var invariantDocument =
                 JsonConvert.DeserializeObject<InvariantDocument>(document.InvariantDocument);
 
@@ -376,7 +376,7 @@ namespace Correction
         {
             isFailed = false;
 
-            var atol = Atol.AtolCashRegister.Instance;
+            var atol = AtolCashRegister.Instance;
             if (!atol.EnsureConnected())
                 return string.Empty;
 
@@ -539,8 +539,7 @@ namespace Correction
                         await PrintCheques();
                         break;
                     case (int) NavigateOptions.ResolveDocumentInProgress:
-                        bool isFailed;
-                        ResolveDocumentInProgress(true, out isFailed);
+                        ResolveDocumentInProgress(true, out _);
                         break;
                     case (int)NavigateOptions.ChangeKktIsElectronicMode:
                         Config.Instance.ToggleKktElectronicMode();
@@ -555,8 +554,7 @@ namespace Correction
         /// </summary>
         private static async Task DownloadCheques()
         {
-            var ofd = Config.Instance.Ofd;
-            BaseOfdAdapter ofdAdapter = OfdAdapterFactory.Create(ofd);
+            var ofdAdapter = OfdAdapterFactory.Create(Config.Instance.Ofd);
             try
             {
                 await ofdAdapter.LoadCheques();

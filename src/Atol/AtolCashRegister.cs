@@ -77,7 +77,7 @@ namespace Correction.Atol
 
 			Log.Info($"Загружен драйвер Атол ДТО {version}");
 
-			driver.setSingleSetting("Model", 500.ToString());
+			driver.setSingleSetting("Model", "500");
 
 			var connStr = Config.Instance.KktConnectionString;
 
@@ -91,7 +91,7 @@ namespace Correction.Atol
 				var comPort = int.Parse(connStrParts[0].Substring("COM".Length));
 				var comBaudRate = int.Parse(connStrParts[1]);
 
-				driver.setSingleSetting("Port", 0.ToString(CultureInfo.InvariantCulture));
+				driver.setSingleSetting("Port", "0");
 				driver.setSingleSetting("ComFile", $"COM{comPort}");
 				driver.setSingleSetting("BaudRate", comBaudRate.ToString(CultureInfo.InvariantCulture));
 			}
@@ -99,7 +99,7 @@ namespace Correction.Atol
 			else if (connStr == "USB")
 			{
 				Log.Info("Способ подключения: USB");
-				driver.setSingleSetting("Port", 1.ToString(CultureInfo.InvariantCulture));
+				driver.setSingleSetting("Port", "1");
 			}
 			// Set Bluetooth
 			else if (connStr.StartsWith("bluetooth://"))
@@ -108,7 +108,7 @@ namespace Correction.Atol
 
 				var macAddress = connStr.Split('/')[2];
 
-				driver.setSingleSetting("Port", 3.ToString(CultureInfo.InvariantCulture));
+				driver.setSingleSetting("Port", "3");
 				driver.setSingleSetting("MACAddress", macAddress);
 			}
 			// Set TCP
@@ -121,7 +121,7 @@ namespace Correction.Atol
 				var ipAddress = connStrParts[0];
 				var ipPort = int.Parse(connStrParts[1]);
 
-				driver.setSingleSetting("Port", 2.ToString(CultureInfo.InvariantCulture));
+				driver.setSingleSetting("Port", "2");
 				driver.setSingleSetting("IPAddress", ipAddress);
 				driver.setSingleSetting("IPPort", ipPort.ToString(CultureInfo.InvariantCulture));
 			}

@@ -501,7 +501,7 @@ namespace Correction.Helpers
                 var input = Console.ReadLine();
                 // A null provider means the current culture, though these numeric formats parse
                 // the same across cultures; seconds are required.
-                if (DateTime.TryParseExact(input, format, null, System.Globalization.DateTimeStyles.None, out var value))
+                if (DateTime.TryParseExact(input, format, null, DateTimeStyles.None, out var value))
                     return value;
             }
         }
@@ -513,7 +513,7 @@ namespace Correction.Helpers
             {
                 Log.InfoNoCr(prompt);
                 var input = Console.ReadLine();
-                if (DateTime.TryParseExact(input, format, null, System.Globalization.DateTimeStyles.None, out var value))
+                if (DateTime.TryParseExact(input, format, null, DateTimeStyles.None, out var value))
                     return value;
             }
         }
@@ -538,7 +538,7 @@ namespace Correction.Helpers
                 }
                 // The list is 1-based on screen, so entering 2 selects index 1; out-of-range
                 // entries, including 0, show the list again.
-                selectedIndex = Helpers.Utils.ReadIntInput("Выберите вариант:");
+                selectedIndex = ReadIntInput("Выберите вариант:");
             }
             while (selectedIndex < 1 || selectedIndex > Config.Instance.FnSerialNumbers.Length);
             return Config.Instance.FnSerialNumbers[selectedIndex - 1];

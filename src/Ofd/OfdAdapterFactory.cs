@@ -12,22 +12,22 @@ namespace Correction.Ofd
         /// </summary>
         public static BaseOfdAdapter Create(string ofd)
         {
-            if (ofd.ToLower().Equals("taxcom", StringComparison.InvariantCultureIgnoreCase))
+            if (ofd.Equals("taxcom", StringComparison.InvariantCultureIgnoreCase))
             {
                 return new TaxcomAdapter();
             }
-            else if (ofd.ToLower().Equals("platformaofd", StringComparison.InvariantCultureIgnoreCase))
+            else if (ofd.Equals("platformaofd", StringComparison.InvariantCultureIgnoreCase))
             {
                 return new PlatformaOfdAdapter();
             }
-            else if (ofd.ToLower().Equals("konturofd", StringComparison.InvariantCultureIgnoreCase))
+            else if (ofd.Equals("konturofd", StringComparison.InvariantCultureIgnoreCase))
             {
                 return new KonturOfdAdapter();
             }
             else
             {
                 // Unknown names stop the run rather than falling back to some operator.
-                throw new System.InvalidOperationException("Ofd not supported: " + ofd);
+                throw new InvalidOperationException("Ofd not supported: " + ofd);
             }
         }
     }
