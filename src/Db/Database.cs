@@ -151,8 +151,7 @@ namespace Correction.Db
                 {
                     cmd.CommandText = "SELECT COUNT(*) FROM documents WHERE fpd = @fpd";
                     cmd.Parameters.AddWithValue("@fpd", fpd);
-                    long count = (long)cmd.ExecuteScalar();
-                    return count > 0;
+                    return (long)cmd.ExecuteScalar() > 0;
                 }
             }
         }
@@ -173,8 +172,7 @@ namespace Correction.Db
                     cmd.CommandText = "SELECT COUNT(*) FROM documents WHERE fn_serial_number=@fn_serial_number AND fd_number = @fd_number";
                     cmd.Parameters.AddWithValue("@fn_serial_number", fnSerialNumber);
                     cmd.Parameters.AddWithValue("@fd_number", documentNumber);
-                    long count = (long)cmd.ExecuteScalar();
-                    return count > 0;
+                    return (long)cmd.ExecuteScalar() > 0;
                 }
             }
         }
@@ -199,8 +197,7 @@ namespace Correction.Db
                     cmd.CommandText = $"SELECT COUNT(*) FROM documents WHERE fn_serial_number not in ({FnParameterNames(fnSerialNumbers)})";
                     for (int i = 0; i < fnSerialNumbers.Length; i++)
                         cmd.Parameters.AddWithValue($"@fn{i}", fnSerialNumbers[i]);
-                    long count = (long)cmd.ExecuteScalar();
-                    return count > 0;
+                    return (long)cmd.ExecuteScalar() > 0;
                 }
             }
         }
@@ -591,7 +588,7 @@ namespace Correction.Db
 
         private ProcessedDocumentInfo ReadProcessedDocumentInfo(SQLiteDataReader reader)
         {
-            var processedDocumentInfo = new ProcessedDocumentInfo()
+            return new ProcessedDocumentInfo()
             {
                 FnFactoryNumber = (string)reader["fn_serial_number"],
                 ShiftNumber = Convert.ToInt32(reader["shift_number"]),
@@ -616,7 +613,6 @@ namespace Correction.Db
                 CorrectionFdNumber = reader["correction_fd_number"] == DBNull.Value ? null : Convert.ToInt32(reader["correction_fd_number"]),
                 CorrectionFpd = reader["correction_fpd"] == DBNull.Value ? null : (string)reader["correction_fpd"],
             };
-            return processedDocumentInfo;
         }
 
         public List<ProcessedDocumentInfo> GetQueuedDocuments(int queueNumber)
@@ -636,8 +632,7 @@ namespace Correction.Db
                     {
                         while (reader.Read())
                         {
-                            ProcessedDocumentInfo processedDocumentInfo = ReadProcessedDocumentInfo(reader);
-                            list.Add(processedDocumentInfo);
+                            list.Add(ReadProcessedDocumentInfo(reader));
                         }
                         return list;
                     }

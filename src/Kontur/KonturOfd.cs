@@ -206,7 +206,7 @@ namespace Correction.Kontur
 
 
                 // Fields not taken from the item are filled with constants.
-                var sale = new Ofd.InvariantSale
+                sales.Add(new Ofd.InvariantSale
                 {
                     Amount = item.Quantity,
                     Cost = (int)item.Sum,
@@ -217,12 +217,10 @@ namespace Correction.Kontur
                     TaxSum = 0,
                     TransferType = transferType,
                     Unit = 0,
-                };
-
-                sales.Add(sale);
+                });
             }
 
-            var invariantDocument = new Ofd.InvariantDocument
+            return new Ofd.InvariantDocument
             {
                 CashSum = (int)receipt.CashTotalSum,
                 ConsiderationSum = (int)receipt.ConsiderationTotalSum,
@@ -234,8 +232,6 @@ namespace Correction.Kontur
                 TaxationSystem = receipt.TaxationType,
                 TotalSum = (int)receipt.TotalSum
             };
-
-            return invariantDocument;
         }
     }
 

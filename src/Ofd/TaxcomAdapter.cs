@@ -92,7 +92,7 @@ namespace Correction.Ofd
                         }
 
                         var statusMsg = $"  Смена {shiftNumber}, " + $"номер документа: {document.FdNumber} " +
-                                        $"({documentCounter}/{documents?.Counts.RecordFilteredCount}), " + $"Тип: {AccountingTypeToString(document.AccountingType)}, " + $"ФПД={document.Fpd}";
+                                        $"({documentCounter}/{documents.Counts.RecordFilteredCount}), " + $"Тип: {AccountingTypeToString(document.AccountingType)}, " + $"ФПД={document.Fpd}";
 
                         // Из-за отсутствия детального описания в документации Такском по получению информации о товаре (тег 2108)
                         // по Action-кодам, корректировки отмечаются как требующие корректировки, но не выполняются.
@@ -209,7 +209,7 @@ namespace Correction.Ofd
             if (kktRegNumber.Length < RegNumberLength)
                 kktRegNumber = kktRegNumber.PadLeft(RegNumberLength, '0');
 
-            var processedDocumentInfo = new ProcessedDocumentInfo
+            return new ProcessedDocumentInfo
             {
                 InvariantDocument = documentString,
                 ErrorFlags = error2108Flag ? (int)ErrorFlags.ErrorUnit2108 : 0,
@@ -217,8 +217,6 @@ namespace Correction.Ofd
                 DocumentStatus = error2108Flag ? (int)Status.Error : (int)Status.Success,
                 KktRegNumber = kktRegNumber
             };
-
-            return processedDocumentInfo;
         }
 
         private static string AccountingTypeToString(string accountingType)
