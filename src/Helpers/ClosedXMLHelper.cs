@@ -63,11 +63,11 @@ namespace Correction.Helpers
                 for (int currentRow = headerRow + 2; currentRow <= lastUsedRow; currentRow++) // Start reading two rows below the header row
                 {
                     // Read data
-                    var guid = worksheet.Cell(currentRow, columnNum1).GetValue<string>();
+                    var value1 = worksheet.Cell(currentRow, columnNum1).GetValue<string>();
                     // Throws if a cell cannot be read as int, which aborts the whole file. Blank
                     // rows inside the range are still read.
-                    var ofdCheckCode = worksheet.Cell(currentRow, columnNum2).GetValue<int>();
-                    result.Add(new Tuple<string, int>(guid, ofdCheckCode));
+                    var value2 = worksheet.Cell(currentRow, columnNum2).GetValue<int>();
+                    result.Add(new Tuple<string, int>(value1, value2));
                 }
 
                 Log.Info($"файл загружен. Найдено чеков: {result.Count}");
