@@ -231,12 +231,12 @@ namespace Correction.Ofd
             }
         }
 
-        private static int TagFfdVersion = 1209;
+        private const int TagFfdVersion = 1209;
 
-        private static int TagUnit = 2108;
+        private const int TagUnit = 2108;
 
-        private static int TagKktRegNumber = 1037;
+        private const int TagKktRegNumber = 1037;
 
-        private static int RegNumberLength = 16;
+        private const int RegNumberLength = 16;
     }
 }
